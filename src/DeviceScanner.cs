@@ -9,9 +9,26 @@ namespace EasyDiskDiag;
 
 public static class DeviceScanner
 {
+    /// <summary>
+    /// Reloads the storage list off the calling thread and returns one snapshot per storage, in
+    /// StorageManager._Storages order.
+    /// </summary>
     public static Task<List<DeviceSnapshot>> ScanAsync()
     {
-        return Task.FromResult(new List<DeviceSnapshot>());
+        return Task.Run(() =>
+        {
+            StorageManager.ReloadStorages();
+
+            return StorageManager._Storages
+                .Select(x => new DeviceSnapshot
+                {
+                    DeviceId = $@"\\.\PhysicalDrive{x.DriveNumber}",
+                    Model = x.Model ?? string.Empty,
+                    SerialNumber = x.SerialNumber ?? string.Empty,
+                    InterfaceType = x.BusType.ToString()
+                })
+                .ToList();
+        });
     }
 
     /// <summary>

@@ -10,6 +10,11 @@ namespace EasyDiskDiag
         public DiagResult Result { get; set; } = new DiagResult();
     }
 
+    public class ConditionGroup
+    {
+        public List<RuleCondition> Conditions { get; set; } = new List<RuleCondition>();
+    }
+
     /// <summary>
     /// Every property defaults to an empty string, so a result that is not filled in still has
     /// non-null text.

@@ -8,13 +8,15 @@ namespace EasyDiskDiag.Views
     {
         /// <summary>
         /// okText labels the OK button; showBackButton false collapses Back instead of disabling
-        /// it.
+        /// it. adjustHeightToContent true makes the view as tall as its content instead of
+        /// stretching it to fill the window.
         /// </summary>
         public InstructionView(
             string title,
             string message,
             string okText = "OK",
-            bool showBackButton = true)
+            bool showBackButton = true,
+            bool adjustHeightToContent = false)
         {
             InitializeComponent();
 
@@ -24,6 +26,12 @@ namespace EasyDiskDiag.Views
             btnBack.Visibility = showBackButton
                 ? Visibility.Visible
                 : Visibility.Collapsed;
+
+            if (adjustHeightToContent)
+            {
+                VerticalAlignment = VerticalAlignment.Top;
+                imageRow.Height = GridLength.Auto;
+            }
 
             // 初期状態
             imgInstruction.Visibility = Visibility.Collapsed;
