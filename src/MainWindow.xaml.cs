@@ -159,6 +159,13 @@ namespace EasyDiskDiag
             {
                 if (!string.IsNullOrEmpty(question.BackId))
                 {
+                    // The answer is dropped so that a later route (drive-letter mode, verdict)
+                    // does not see it after another branch is chosen.
+                    if (!string.IsNullOrEmpty(question.AnswerKey))
+                    {
+                        _session.Answers.Remove(question.AnswerKey);
+                    }
+
                     // The history is trimmed before navigating so the back target keeps its
                     // earlier number.
                     MoveBackQuestionHistory(question.BackId);

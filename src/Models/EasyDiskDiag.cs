@@ -262,6 +262,13 @@ namespace EasyDiskDiag.Definitions
                         },
                         new OptionDefinition
                         {
+                            Id = "TARGET_OPTICAL_DISC",
+                            Label = "光学ディスク（CD・DVD等）",
+                            SortOrder = 4,
+                            NextId = "Q_OPTICAL_DISC_TYPE"
+                        },
+                        new OptionDefinition
+                        {
                             Id = "TARGET_REMOVED_FROM_PC",
                             Label = "別のパソコンから取り出した機器",
                             SortOrder = 5,

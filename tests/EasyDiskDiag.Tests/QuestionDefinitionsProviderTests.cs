@@ -12,6 +12,10 @@ public class QuestionDefinitionsProviderTests
     {
         var questions = QuestionDefinitionsProvider.Create();
         var targets = questions.Keys.Concat(new[] { "CONSENT", "RESULT", "SMART_SCAN", "MOUNT" }).ToHashSet();
+        var forward = questions.Values
+            .SelectMany(x => new[] { x.YesNextId, x.NoNextId }.Concat(x.Options.Select(o => o.NextId)))
+            .ToHashSet();
+        Assert.All(questions.Keys.Where(x => x != "Q_LOGICAL_DAMAGE"), x => Assert.Contains(x, forward));
 
         foreach (var (key, question) in questions)
         {
