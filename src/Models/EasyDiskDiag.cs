@@ -374,7 +374,7 @@ namespace EasyDiskDiag.Definitions
                             Label = "SDカード・micro SDカード",
                             SortOrder = 1,
                             NextId = "MOUNT",
-                            MountNextId=("RESULT")
+                            MountNextId="RESULT"
                         },
                         new OptionDefinition
                         {
@@ -382,7 +382,7 @@ namespace EasyDiskDiag.Definitions
                             Label = "メモリースティック",
                             SortOrder = 2,
                             NextId = "MOUNT",
-                            MountNextId=("RESULT")
+                            MountNextId="RESULT"
                         },
                         new OptionDefinition
                         {
@@ -390,7 +390,7 @@ namespace EasyDiskDiag.Definitions
                             Label = "コンパクトフラッシュ",
                             SortOrder = 3,
                             NextId = "MOUNT",
-                            MountNextId=("RESULT")
+                            MountNextId="RESULT"
                         }
                     }
                 },
@@ -414,7 +414,7 @@ namespace EasyDiskDiag.Definitions
                             Label = "CD-ROM",
                             SortOrder = 1,
                             NextId = "MOUNT",
-                            MountNextId=("RESULT")
+                            MountNextId="RESULT"
                         },
                         new OptionDefinition
                         {
@@ -422,7 +422,7 @@ namespace EasyDiskDiag.Definitions
                             Label = "DVD",
                             SortOrder = 2,
                             NextId = "MOUNT",
-                            MountNextId=("RESULT")
+                            MountNextId="RESULT"
                         },
                         new OptionDefinition
                         {
@@ -430,7 +430,7 @@ namespace EasyDiskDiag.Definitions
                             Label = "BlueRay",
                             SortOrder = 3,
                             NextId = "MOUNT",
-                            MountNextId=("RESULT")
+                            MountNextId="RESULT"
                         }
                     }
                 },

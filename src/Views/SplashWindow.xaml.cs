@@ -47,7 +47,7 @@ namespace EasyDiskDiag.Views
 
             DoubleAnimation anim = new DoubleAnimation()
             {
-                From = @from,
+                From = from,
                 To = to,
                 Duration = TimeSpan.FromMilliseconds(milliseconds)
             };
