@@ -259,7 +259,7 @@ namespace EasyDiskDiag
             return null;
         }
 
-        private System.Windows.Controls.UserControl CreateMountPreCheckView()
+        private UserControl CreateMountPreCheckView()
         {
             var view = new InstructionView(
                 "機器の診断",
@@ -356,7 +356,7 @@ namespace EasyDiskDiag
             }
         }
 
-        private System.Windows.Controls.UserControl CreateMountConnectView()
+        private UserControl CreateMountConnectView()
         {
             var view = new InstructionView(
                 "機器の接続",
@@ -420,7 +420,7 @@ namespace EasyDiskDiag
 
                 for (int attempt = 1; attempt <= 3; attempt++)
                 {
-                    Trace.WriteLine($"=== Mount Retry Attempt {attempt}/{3} ===");
+                    Trace.WriteLine($"=== Mount Retry Attempt {attempt}/3 ===");
 
                     await Task.Delay(waitBetweenRetries);
 
@@ -597,7 +597,7 @@ namespace EasyDiskDiag
             }
         }
 
-        private System.Windows.Controls.UserControl CreateMountResultView()
+        private UserControl CreateMountResultView()
         {
             string bodyText;
 
@@ -699,25 +699,25 @@ namespace EasyDiskDiag
                     {
                         _session.Answers["smart_" + item.Key] = item.Value;
 
-                        if (item.Key == "nvme_critical_warning" && int.TryParse(item.Value, out var v1))
+                        if (item.Key == "nvme_critical_warning" && int.TryParse(item.Value, out var criticalWarning))
                         {
-                            nvmeCritical = v1;
+                            nvmeCritical = criticalWarning;
                         }
-                        else if (item.Key == "nvme_percentage_used" && int.TryParse(item.Value, out var v2))
+                        else if (item.Key == "nvme_percentage_used" && int.TryParse(item.Value, out var percentageUsed))
                         {
-                            nvmeUsed = v2;
+                            nvmeUsed = percentageUsed;
                         }
-                        else if (item.Key == "reallocated_sector_count" && int.TryParse(item.Value, out var v3))
+                        else if (item.Key == "reallocated_sector_count" && int.TryParse(item.Value, out var reallocatedCount))
                         {
-                            sataReallocated = v3;
+                            sataReallocated = reallocatedCount;
                         }
-                        else if (item.Key == "current_pending_sector_count" && int.TryParse(item.Value, out var v4))
+                        else if (item.Key == "current_pending_sector_count" && int.TryParse(item.Value, out var currentPendingCount))
                         {
-                            sataCurrentPending = v4;
+                            sataCurrentPending = currentPendingCount;
                         }
-                        else if (item.Key == "uncorrectable_sector_count" && int.TryParse(item.Value, out var v5))
+                        else if (item.Key == "uncorrectable_sector_count" && int.TryParse(item.Value, out var uncorrectableCount))
                         {
-                            sataUncorrectable = v5;
+                            sataUncorrectable = uncorrectableCount;
                         }
                     }
                 }

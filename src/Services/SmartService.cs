@@ -12,7 +12,7 @@ namespace EasyDiskDiag.Services
     public class SmartService : ISmartService
     {
 public async Task<SmartScanResult> ReadSmartAsync(
-            DiskInfoToolkit.Storage targetStorage,
+            Storage targetStorage,
             IProgress<SmartScanProgress>? progress = null,
             CancellationToken cancellationToken = default)
         {
